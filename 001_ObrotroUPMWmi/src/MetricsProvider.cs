@@ -1,7 +1,7 @@
 using System;
 using System.Management.Instrumentation;
 
-using Cdf;
+using static Obrotro.UPM.Wmi.Cdf;
 
 
 

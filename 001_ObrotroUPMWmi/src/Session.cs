@@ -3,10 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.Eventing.Reader;
 using System.Management.Instrumentation;
 using System.Threading;
-using Obrotro.Diagnostics.Eventing;
-using Obrotro.Diagnostics.Eventing.Logging;
-using Obrotro.UPM.Telemetry.Event;
-using Obrotro.UPM.Telemetry.TelemetrySDK;
 using Microsoft.Win32;
 
 namespace Obrotro.UPM.Wmi
@@ -222,7 +218,7 @@ namespace Obrotro.UPM.Wmi
 
             switch ((UpmCom.UPM_PROFILE_TYPE) this.ProfileType)
             {
-                case UpmCom.UPM_PROFILE_TYPE.UPM_PROFILE_TYPE_UPM:
+                case UpmCom.UPM_PROFILE_TYPE.UPM_PROFILE_TYPE_UPM_MANAGED:
                     GetUpmProfileStats();
                     break;
 
@@ -839,7 +835,7 @@ namespace Obrotro.UPM.Wmi
         {
             switch (profileType)
             {
-                case UpmCom.UPM_PROFILE_TYPE.UPM_PROFILE_TYPE_UPM: // UPM
+                case UpmCom.UPM_PROFILE_TYPE.UPM_PROFILE_TYPE_UPM_MANAGED: // UPM
                     return 0;
 
                 case UpmCom.UPM_PROFILE_TYPE.UPM_PROFILE_TYPE_MS_ROAMING: // MS roaming profile

@@ -26,6 +26,15 @@ namespace Obrotro.UPM.Wmi
             }
         }
 
+        /// <summary>
+        /// Connects to the service afresh, so that a call retried after a COM failure reaches it.
+        /// </summary>
+        public static void FixComServerException()
+        {
+            Cdf.Trace.TraceMsg("Reconnecting to the UPM COM server");
+            UpmService = new UpmIdlClass();
+        }
+
         public static IUpmComIdl UpmService { get; private set; }
     }
 }

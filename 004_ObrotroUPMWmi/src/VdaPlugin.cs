@@ -1,6 +1,6 @@
 using System;
 
-using Cdf;
+using static Obrotro.UPM.Wmi.Cdf;
 using Obrotro.Cds.CommandQueueInterface;
 using Obrotro.UPM.Wmi;
 

@@ -7,7 +7,6 @@ namespace UpmCom {
     /// reordering or retyping fields breaks marshalling.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 8)]
-    [TypeIdentifier("CE686369-C50D-47D8-A53B-ADB2B7A9D2D8", "UpmCom.UpmProfileStats")]
     [Guid("232863F6-0FAE-4651-8FDC-936473B53BD9")]
     public struct UpmProfileStats {
         public uint FileCount;
@@ -16,7 +15,6 @@ namespace UpmCom {
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 8)]
-    [TypeIdentifier("CE686369-C50D-47D8-A53B-ADB2B7A9D2D8", "UpmCom.UpmProfileTimes")]
     [Guid("03BB3718-1E93-469B-8A1C-5DA35905887E")]
     public struct UpmProfileTimes {
         public ulong Started;
@@ -28,10 +26,8 @@ namespace UpmCom {
     }
 
     /// <summary>
-    /// TypeIdentifier marks these as embedded interop types, so the GUID and scope name must stay
-    /// identical to the native library's for type equivalence.
+    /// The GUIDs must stay identical to the native library's.
     /// </summary>
-    [TypeIdentifier("CE686369-C50D-47D8-A53B-ADB2B7A9D2D8", "UpmCom.UPM_PROFILE_TYPE")]
     [Guid("72856B8E-8602-41F5-9EFE-F1CA4150B24F")]
     public enum UPM_PROFILE_TYPE {
         /// <summary>
@@ -49,7 +45,6 @@ namespace UpmCom {
         UPM_PROFILE_TYPE_OTHER
     }
 
-    [TypeIdentifier("CE686369-C50D-47D8-A53B-ADB2B7A9D2D8", "UpmCom.UPM_TASK_STATE")]
     [Guid("A7BDB142-430F-4D6B-B284-A7D565E35489")]
     public enum UPM_TASK_STATE {
         UPM_TASK_STATE_PENDING = 0,

@@ -53,12 +53,12 @@ namespace Obrotro.UPM.Wmi
         #region Actions
         public void ResetUpmProfile(string sidPlusPath)
         {
-            ResetUserProfile(UpmCom.UPM_PROFILE_TYPE.UPM_PROFILE_V1, sidPlusPath);
+            ResetUserProfile(UpmCom.UPM_PROFILE_TYPE.UPM_PROFILE_TYPE_UPM_MANAGED, sidPlusPath);
         }
 
         public void ResetRoamingProfile(string sidPlusPath)
         {
-            ResetUserProfile(UpmCom.UPM_PROFILE_TYPE.UPM_PROFILE_V3, sidPlusPath);
+            ResetUserProfile(UpmCom.UPM_PROFILE_TYPE.UPM_PROFILE_TYPE_MS_ROAMING, sidPlusPath);
         }
         #endregion
     }
@@ -222,10 +222,10 @@ namespace Obrotro.UPM.Wmi
                 return false;
             }
 
-            // Only these two states count as complete; a result is fetched only once completion is
-            // seen.
-            m_isComplete = taskState == UpmCom.UPM_TASK_STATE.UPM_TASK_STATE_COMPLETED_ERROR ||
-                taskState == UpmCom.UPM_TASK_STATE.UPM_TASK_STATE_COMPLETED_DB_NOT_UPDATED;
+            // The two end states, completed and cancelled, count as complete; a result is fetched
+            // only once completion is seen.
+            m_isComplete = taskState == UpmCom.UPM_TASK_STATE.UPM_TASK_STATE_COMPLETED ||
+                taskState == UpmCom.UPM_TASK_STATE.UPM_TASK_STATE_CANCELLED;
 
             if (m_isComplete)
             {
