@@ -69,11 +69,11 @@ namespace Obrotro.UPM.Wmi.Tests
             {
                 Guid session = Guid.NewGuid();
                 SessionNotifications.DeliverPrepareSession(session);
-                DateTime loadStart = Plugin.Now();
+                DateTime loadStart = DateTime.UtcNow;
                 plugin.ProfileEvent(1, loadStart, "S-1-5-20");
                 session = Plugin.LogonAs(session, 104, "S-1-5-20");
 
-                DateTime policyStart = Plugin.Now();
+                DateTime policyStart = DateTime.UtcNow;
                 plugin.Event(Plugin.GroupPolicyLog, 4001, policyStart, "Microsoft-Windows-GroupPolicy",
                     data: @"<Data Name='PrincipalSamName'>NT AUTHORITY\NETWORK SERVICE</Data>");
                 plugin.Event("Application", 1000, policyStart, Plugin.UpmProvider, data: "<Binary>68000000</Binary>");

@@ -100,13 +100,6 @@ namespace Obrotro.UPM.Wmi.Tests
             Assert.True(condition(), "condition not met in time");
         }
 
-        /// <summary>Now, to the millisecond, in UTC.</summary>
-        public static DateTime Now()
-        {
-            DateTime now = DateTime.UtcNow;
-            return now.AddTicks(-(now.Ticks % TimeSpan.TicksPerMillisecond));
-        }
-
         public void Dispose()
         {
             plugin.StopPlugin();

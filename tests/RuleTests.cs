@@ -129,7 +129,7 @@ namespace Obrotro.UPM.Wmi.Tests
             using (var plugin = new Plugin(""))
             {
                 Guid first = Plugin.Logon(240, sid);
-                DateTime firstLoad = Plugin.Now();
+                DateTime firstLoad = DateTime.UtcNow;
                 plugin.ProfileEvent(1, firstLoad, sid);
                 plugin.ProfileEvent(1, firstLoad, sid);
                 Plugin.Until(() => (DateTime)Plugin.Find("LogonTimings", first)["ProfileLoadStart"] == firstLoad);
@@ -153,7 +153,7 @@ namespace Obrotro.UPM.Wmi.Tests
                 Guid other = Plugin.Logon(250, "S-1-5-21-9-9-9-250");
                 Guid session = Plugin.Logon(251, "S-1-5-21-9-9-9-251");
 
-                DateTime ready = Plugin.Now();
+                DateTime ready = DateTime.UtcNow;
                 plugin.Event("Application", 1000, ready, Plugin.UpmProvider, data: "<Binary>FB000000</Binary>");
 
                 Plugin.Until(() => (DateTime)Plugin.Find("LogonTimings", session)["DesktopReady"] == ready.AddSeconds(1));
