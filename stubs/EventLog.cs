@@ -47,8 +47,14 @@ namespace System.Diagnostics.Eventing.Reader
         internal string[] Files()
         {
             string root = Environment.GetEnvironmentVariable("EVENTLOG_DIR");
-            string folder = root == null ? null : Path.Combine(root, path.Replace("/", "%4"));
-            return folder != null && Directory.Exists(folder) ? Directory.GetFiles(folder, "*.xml") : new string[0];
+            try
+            {
+                return root == null ? new string[0] : Directory.GetFiles(Path.Combine(root, path.Replace("/", "%4")), "*.xml");
+            }
+            catch (DirectoryNotFoundException)
+            {
+                return new string[0];
+            }
         }
 
         internal bool Matches(EventLogRecord record) => query == null || record.Select(query).Any();

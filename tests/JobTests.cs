@@ -79,9 +79,10 @@ namespace Obrotro.UPM.Wmi.Tests
                 plugin.Event("Application", 1000, policyStart, Plugin.UpmProvider, data: "<Binary>68000000</Binary>");
                 plugin.Event("Application", 1001, policyStart, Plugin.UpmProvider, data: "<Data>S-1-5-20</Data><Data>12-14-26 06:00:01.1234</Data>");
 
-                Plugin.Until(() => (DateTime)Plugin.Find("LogonTimings", session)["UserInitStart"] != DateTime.MinValue
-                    && (DateTime)Plugin.Find("LogonTimings", session)["GroupPolicyStart"] != DateTime.MinValue
-                    && (DateTime)Plugin.Find("LogonTimings", session)["DesktopReady"] != DateTime.MinValue);
+                // The backlog is read at logon only when no other logon is still being watched;
+                // otherwise the watchers take every event, each at its own log's next poll.
+                string[] filled = { "ProfileLoadStart", "GroupPolicyStart", "DesktopReady", "UserInitStart" };
+                Plugin.Until(() => filled.All(f => (DateTime)Plugin.Find("LogonTimings", session)[f] != DateTime.MinValue));
                 IDictionary<string, object> timings = Plugin.Find("LogonTimings", session);
                 Assert.Equal(loadStart, timings["ProfileLoadStart"]);
                 Assert.Equal(policyStart, timings["GroupPolicyStart"]);
