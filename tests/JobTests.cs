@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Management.Instrumentation;
 using System.Threading;
 using Microsoft.Win32;
@@ -215,6 +216,9 @@ namespace Obrotro.UPM.Wmi.Tests
             const string ini = "[Session 111]\nUserSid=S-1-5-21-9-9-9-111\nUserStore=$DIR/store\n";
             using (var plugin = new Plugin(ini))
             {
+                // The service's task IDs are 32-bit: this test's go past 65535.
+                FieldInfo lastTaskId = typeof(UpmCom.UpmIdlClass).GetField("lastTaskId", BindingFlags.NonPublic | BindingFlags.Static);
+                lastTaskId.SetValue(null, Math.Max(65535u, (uint)lastTaskId.GetValue(null)));
                 string store = Path.Combine(plugin.Dir, "store");
                 Directory.CreateDirectory(store);
                 CommandQueue.DeliverMessageFromBroker(new PluginCommandQueueMessage { CommandName = "ResetUpmProfile", PayLoad = "S-1-5-21-9-9-9-111," + store + "-old" });

@@ -187,7 +187,7 @@ namespace Obrotro.UPM.Wmi
         }
 
         [System.Management.Instrumentation.ManagementBind]
-        public static Task GetInstance([System.Management.Instrumentation.ManagementName("TaskId")]ushort id)
+        public static Task GetInstance([System.Management.Instrumentation.ManagementName("TaskId")]uint id)
         {
             lock (tasks)
                 return tasks.Find(t => t.TaskId == id);
