@@ -89,6 +89,12 @@ namespace Obrotro.UPM.Wmi.Tests
                 Assert.Equal(policyStart, timings["GroupPolicyStart"]);
                 Assert.Equal(policyStart.AddSeconds(1), timings["DesktopReady"]);
                 Assert.Equal(new DateTime(2026, 12, 14, 6, 0, 1, 123).AddTicks(4000), timings["UserInitStart"]);
+
+                // Policy applied outside a logon starts no timings that the user's next logon takes.
+                plugin.Event(Plugin.GroupPolicyLog, 4001, DateTime.UtcNow, "Microsoft-Windows-GroupPolicy",
+                    data: @"<Data Name='PrincipalSamName'>NT AUTHORITY\LOCAL SERVICE</Data>");
+                Thread.Sleep(1000);
+                Assert.Equal(DateTime.MinValue, Plugin.Find("LogonTimings", Plugin.Logon(114, "S-1-5-19"))["GroupPolicyStart"]);
             }
         }
 

@@ -164,13 +164,13 @@ namespace Obrotro.UPM.Wmi
                     // A COM exception means the service is gone (or not responding) so we won't try again
                     Cdf.Trace.TraceMsg("Exception when querying logoff timings for session {0}:\n{1}", timings.SessionId, e);
 
-                    // The failing entry is re-queued but the timer is not re-enabled, and the
-                    // remaining entries in this batch are dropped from the list, so polling stops
-                    // until a new session re-enables the timer.
+                    // The failing entry is re-queued but the timer is not re-enabled, so unless
+                    // another entry of this batch still needs polling, polling stops until a new
+                    // session re-enables the timer.
                     lock (incompleteTimings)
                         incompleteTimings.Add(timings);
 
-                    return;
+                    continue;
                 }
 
                 if (status != 0)

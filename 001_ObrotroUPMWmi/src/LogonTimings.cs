@@ -218,14 +218,14 @@ namespace Obrotro.UPM.Wmi
 
             Cdf.Trace.TraceMsg("Enabling UPM Log watcher");
             upmWatcher.Enabled = true;                       // Just started to watch log
-            ReadRecentEvents("Application", new LogonEventHandler(HandleUpmEvent), timeToStartReading);
+            ReadRecentEvents("Application", new LogonEventHandler(HandleUpmEvent), timeToStartReading, upmEventSource);
         }
 
         private delegate void LogonEventHandler(EventRecord eventRecord);
 
-        private static void ReadRecentEvents(string logName, LogonEventHandler handler, DateTime? earliestTimeToRead)
+        private static void ReadRecentEvents(string logName, LogonEventHandler handler, DateTime? earliestTimeToRead, string eventQuery = null)
         {
-            EventLogQuery query = new EventLogQuery(logName, PathType.LogName);
+            EventLogQuery query = new EventLogQuery(logName, PathType.LogName, eventQuery);
             // Events are read newest first. The loop at the read stops at the first event older
             // than the cutoff, so only the contiguous recent tail of the log is handled.
             query.ReverseDirection = true;
@@ -645,6 +645,7 @@ namespace Obrotro.UPM.Wmi
             catch (Exception ex)
             {
                 Cdf.Trace.TraceMsg("Failed to lookup SID for user {0}, error\n{1}", userName, ex);
+                logRecord.Dispose();
                 return;
             }
 
@@ -781,6 +782,16 @@ namespace Obrotro.UPM.Wmi
 
                     if (timings == null)
                     {
+                        // Policy is also applied outside a logon (a background refresh, the
+                        // computer's own policy), so a policy event alone starts no timings.
+                        if (logRecord.Id == GROUP_POLICY_BEGIN_EVENT || logRecord.Id == GROUP_POLICY_END_WARNING_EVENT ||
+                            logRecord.Id == GROUP_POLICY_END_ERROR_EVENT || logRecord.Id == GROUP_POLICY_END_SUCCESS_EVENT)
+                        {
+                            Cdf.Trace.TraceMsg("No logon timings await group policy event {0}", logRecord.Id);
+                            logRecord.Dispose();
+                            return;
+                        }
+
                         Cdf.Trace.TraceMsg("Creating a new LogonTimings object with no matching session ID yet");
                         // UInt32.MaxValue marks the session number as unknown until AddSession
                         // fills it in.
@@ -987,11 +998,9 @@ namespace Obrotro.UPM.Wmi
 
             Cdf.Trace.TraceMsg("LogonTimings Static Constructor: Starting Desktop Ready event watcher");
 
-            const string upmEventSource = "*[System/Provider/@Name='Obrotro Profile Management']";
             const string applicationEventLog = "Application";
-            // Only Application log events from this provider reach the upm watcher. The backlog
-            // read of Application in StartWatchingEventLogs has no such filter, so HandleUpmEvent
-            // sees every recent Application event and acts only on the known IDs.
+            // Only Application log events from this provider reach the upm watcher, and the backlog
+            // read of Application in StartWatchingEventLogs takes the same filter.
             EventLogQuery desktopReadyQuery = new EventLogQuery(applicationEventLog, PathType.LogName, upmEventSource);
             upmWatcher = new EventLogWatcher(desktopReadyQuery);
             upmWatcher.EventRecordWritten += UpmEventWritten;
@@ -1049,6 +1058,8 @@ namespace Obrotro.UPM.Wmi
         /// time for the backlog read.
         /// </summary>
         static readonly IDictionary<string, DateTime> preparedSessions = new Dictionary<string, DateTime>();
+
+        const string upmEventSource = "*[System/Provider/@Name='Obrotro Profile Management']";
 
         static System.Timers.Timer removePreparedSessionsTimer;
 
