@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Timers;
-using Obrotro.UPM.Wmi;
 
 namespace Obrotro.UPM.Wmi
 {
@@ -279,8 +278,7 @@ namespace Obrotro.UPM.Wmi
         static Task()
         {
             // Remove old tasks every five minutes
-            var timeInterval = TimeSpan.FromMinutes(5d).TotalMilliseconds;
-            removeOldTasksTimer = new System.Timers.Timer(timeInterval);
+            removeOldTasksTimer = new System.Timers.Timer(TimeSpan.FromMinutes(5d).TotalMilliseconds);
             removeOldTasksTimer.Elapsed += new ElapsedEventHandler(RemoveOldTasks);
             removeOldTasksTimer.Enabled = true;
         }

@@ -117,7 +117,7 @@ namespace Obrotro.UPM.Wmi
             // A store that reports zero for available, free and total bytes is treated as
             // unreachable, so latency becomes 0xFFFFFFFF; any non-zero figure gives latency 1.
             // Usage is total minus available, so total 100 GB with 40 GB available reports 60 GB.
-            UInt32 latency = (userStoreAvailableBytes != 0 || userStoreFreeBytes != 0 || userStoreTotalBytes != 0) ? 1u : unchecked((UInt32)(-1));
+            UInt32 latency = (userStoreAvailableBytes != 0 || userStoreFreeBytes != 0 || userStoreTotalBytes != 0) ? 1u : UInt32.MaxValue;
             Diagnostics.AddDiagnostics(new Diagnostics
             {
                 SessionId = SessionId,
@@ -157,7 +157,7 @@ namespace Obrotro.UPM.Wmi
                 // as unreachable with latency 0xFFFFFFFF.
                 latency = (folderAvailableBytesArray[folderIdx] != 0 ||
                            folderFreeBytesArray[folderIdx] != 0 ||
-                           folderTotalBytesArray[folderIdx] != 0) ? 1u : unchecked((UInt32)(-1));
+                           folderTotalBytesArray[folderIdx] != 0) ? 1u : UInt32.MaxValue;
 
                 string display;
                 string guid;
@@ -188,7 +188,7 @@ namespace Obrotro.UPM.Wmi
             {
                 // Returns a copy so enumeration by the provider is not affected by sessions being
                 // added or removed concurrently.
-                return (System.Collections.IEnumerable) new List<Session>(sessions);
+                return new List<Session>(sessions);
             }
         }
 
@@ -836,10 +836,10 @@ namespace Obrotro.UPM.Wmi
             switch (profileType)
             {
                 case UpmCom.UPM_PROFILE_TYPE.UPM_PROFILE_TYPE_UPM_MANAGED: // UPM
-                    return 0;
+                    return PROFILE_PROVIDER_UPM;
 
                 case UpmCom.UPM_PROFILE_TYPE.UPM_PROFILE_TYPE_MS_ROAMING: // MS roaming profile
-                    return 1;
+                    return PROFILE_PROVIDER_WINDOWS;
 
                 default:
                     // The first three profile types are all provided by UPM

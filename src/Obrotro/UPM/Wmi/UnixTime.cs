@@ -14,7 +14,7 @@ namespace Obrotro.UPM.Wmi
             if (unixTime == 0)
                 return new DateTime();          // not set
 
-            return UnixBase.AddSeconds((double)unixTime);
+            return UnixBase.AddSeconds(unixTime);
         }
 
         // Unix base is 1/1/1970, containing Unix time 0, so Unix time t is DateTime(Unixbase).AddSeconds(t).

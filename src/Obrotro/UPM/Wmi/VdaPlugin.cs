@@ -2,7 +2,6 @@ using System;
 
 using static Obrotro.UPM.Wmi.Cdf;
 using Obrotro.Cds.CommandQueueInterface;
-using Obrotro.UPM.Wmi;
 
 namespace Obrotro.UPM.Wmi
 {
