@@ -102,7 +102,7 @@ namespace Obrotro.UPM.Wmi
         /// </summary>
         /// <returns></returns>
         [ManagementEnumerator]
-        public static IEnumerable EnumerateLogoffTimings()
+        public static IEnumerable EnumerateConfigurations()
         {
             // Copy under the lock so the caller can enumerate while sessions are added or removed.
             List<Configuration> results;

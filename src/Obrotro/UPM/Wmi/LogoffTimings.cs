@@ -152,12 +152,12 @@ namespace Obrotro.UPM.Wmi
 
             foreach(var timings in timingsToQuery)
             {
-                UpmCom.UpmProfileTimes computerTimes;
+                UpmCom.UpmProfileTimes logoffTimes;
                 UInt32 status;
 
                 try
                 {
-                    Com.UpmService.QueryLogoffTimes(timings.sessionNumber, out computerTimes, out status);
+                    Com.UpmService.QueryLogoffTimes(timings.sessionNumber, out logoffTimes, out status);
                 }
                 catch (Exception e)
                 {
@@ -183,29 +183,29 @@ namespace Obrotro.UPM.Wmi
                     // If it's completed by now, all the timings will be as suggested
                     Cdf.Trace.TraceMsg5("Updating logoff times for session {0}", timings.SessionId);
                     Cdf.Trace.TraceMsg9("  start {0}, CPS {1}, reg {2}, file {3}, end {4}",
-                        computerTimes.Started, computerTimes.CpsCompleted, computerTimes.RegistryCompleted, 
-                        computerTimes.FilesyncCompleted, computerTimes.Completed);
+                        logoffTimes.Started, logoffTimes.CpsCompleted, logoffTimes.RegistryCompleted, 
+                        logoffTimes.FilesyncCompleted, logoffTimes.Completed);
 
-                    timings.LogoffStart = UnixTime.ToDateTime(computerTimes.Started);
+                    timings.LogoffStart = UnixTime.ToDateTime(logoffTimes.Started);
 
                     // The service reports only completion times; CPS start is taken as logoff
                     // start when CPS ran.
-                    if (computerTimes.CpsCompleted != 0)
+                    if (logoffTimes.CpsCompleted != 0)
                         timings.CPSProcessingStart = timings.LogoffStart;
                     
                     // Zero times become default(DateTime), so unfinished phases read as the
                     // minimum date.
-                    timings.CPSProcessingComplete = UnixTime.ToDateTime(computerTimes.CpsCompleted);
+                    timings.CPSProcessingComplete = UnixTime.ToDateTime(logoffTimes.CpsCompleted);
                     
-                    if (computerTimes.RegistryCompleted != 0)
-                        timings.RegistryProcessingStart = computerTimes.CpsCompleted == 0 ? timings.LogoffStart : timings.CPSProcessingComplete;
+                    if (logoffTimes.RegistryCompleted != 0)
+                        timings.RegistryProcessingStart = logoffTimes.CpsCompleted == 0 ? timings.LogoffStart : timings.CPSProcessingComplete;
                     
                     // Filesystem processing is taken to start exactly when registry processing
                     // completes.
-                    timings.FilesystemProcessingStart = timings.RegistryProcessingComplete = UnixTime.ToDateTime(computerTimes.RegistryCompleted);
-                    timings.FilesystemProcessingComplete = UnixTime.ToDateTime(computerTimes.FilesyncCompleted);
+                    timings.FilesystemProcessingStart = timings.RegistryProcessingComplete = UnixTime.ToDateTime(logoffTimes.RegistryCompleted);
+                    timings.FilesystemProcessingComplete = UnixTime.ToDateTime(logoffTimes.FilesyncCompleted);
 
-                    timings.LogoffComplete = UnixTime.ToDateTime(computerTimes.Completed);
+                    timings.LogoffComplete = UnixTime.ToDateTime(logoffTimes.Completed);
                 }
 
                 // If processing is still incomplete, which can happen if e.g. logoff processing is held up waiting
@@ -213,7 +213,7 @@ namespace Obrotro.UPM.Wmi
                 // If service reports "unknown session" this means WTS_SESSION_LOGOFF has already completed before 
                 // we ever queried it, which is not exactly pleasant since our caller is already gone, but the failure
                 // does mean that profile logoff completed normally (but would happen with no logoff WMI timings).
-                if (computerTimes.Completed == 0 && status != 87)
+                if (logoffTimes.Completed == 0 && status != 87)
                 {
                     Cdf.Trace.TraceMsg5("Logoff timings for session {0} still incomplete", timings.SessionId);
 

@@ -404,11 +404,11 @@ namespace Obrotro.UPM.Wmi
                     case DESKTOP_READY_EVENT:
                         Cdf.Trace.TraceMsg("HandleUpmEvent found a desktop ready event");
                         uint eventSessionNumber = 0;
-                        bool GetSessionNumberSuceed = false;
-                        GetSessionNumberFromEvent(logRecord, out eventSessionNumber, out GetSessionNumberSuceed);
+                        bool gotSessionNumber = false;
+                        GetSessionNumberFromEvent(logRecord, out eventSessionNumber, out gotSessionNumber);
                         // Without a session number the event cannot be tied to any object, so it
                         // is only traced.
-                        if (GetSessionNumberSuceed) 
+                        if (gotSessionNumber) 
                         {
                             Cdf.Trace.TraceMsg("HandleUpmEvent updating DesktopReady time for session {0} for UPM-1502 at {1}", eventSessionNumber,DateTime.UtcNow);
                             QueueDesktopReadyTimeUpdateForSession(eventSessionNumber, logRecord);
@@ -1001,8 +1001,8 @@ namespace Obrotro.UPM.Wmi
             const string applicationEventLog = "Application";
             // Only Application log events from this provider reach the upm watcher, and the backlog
             // read of Application in StartWatchingEventLogs takes the same filter.
-            EventLogQuery desktopReadyQuery = new EventLogQuery(applicationEventLog, PathType.LogName, upmEventSource);
-            upmWatcher = new EventLogWatcher(desktopReadyQuery);
+            EventLogQuery upmQuery = new EventLogQuery(applicationEventLog, PathType.LogName, upmEventSource);
+            upmWatcher = new EventLogWatcher(upmQuery);
             upmWatcher.EventRecordWritten += UpmEventWritten;
 
             // The sweep runs every 10 minutes and drops entries older than 10 minutes. An

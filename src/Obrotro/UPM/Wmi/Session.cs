@@ -665,17 +665,17 @@ namespace Obrotro.UPM.Wmi
                 // CtxSessions maps the braced session id to the session number, which then names
                 // the per-session Connection subkey.
                 string guid = "{" + sessionId + "}";
-                object val = ctxSessions.GetValue(guid);
-                if (val == null)
+                object sessionNumberValue = ctxSessions.GetValue(guid);
+                if (sessionNumberValue == null)
                 {
                     Cdf.Trace.TraceMsg("FindSessionDetails for {0} failed to get session number", sessionId);
                     return;
                 }
 
                 UInt32 number;
-                if (!UInt32.TryParse(val.ToString(), out number))
+                if (!UInt32.TryParse(sessionNumberValue.ToString(), out number))
                 {
-                    Cdf.Trace.TraceMsg("FindSessionDetails for {0} failed to parse session number {1}", sessionId, val.ToString());
+                    Cdf.Trace.TraceMsg("FindSessionDetails for {0} failed to parse session number {1}", sessionId, sessionNumberValue.ToString());
                     return;
                 }
 
@@ -686,8 +686,8 @@ namespace Obrotro.UPM.Wmi
                     return;
                 }
 
-                object val2 = session.GetValue("UserSid");
-                if (val2 == null)
+                object userSidValue = session.GetValue("UserSid");
+                if (userSidValue == null)
                 {
                     Cdf.Trace.TraceMsg("FindSessionDetails for {0} failed to get UserSid", sessionId);
                     return;
@@ -696,11 +696,11 @@ namespace Obrotro.UPM.Wmi
                 string sid;
                 try
                 {
-                    sid = (string)val2;
+                    sid = (string)userSidValue;
                 }
                 catch (InvalidCastException)
                 {
-                    Cdf.Trace.TraceMsg("FindSessionDetails for {0} failed to cast UserSid {1}", sessionId, val2);
+                    Cdf.Trace.TraceMsg("FindSessionDetails for {0} failed to cast UserSid {1}", sessionId, userSidValue);
                     return;
                 }
 
